@@ -7,6 +7,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
+[assembly: MelonInfo(typeof(BlackFlashMod.Core), "Black Flash", "2.0.0", null)]
+
 namespace BlackFlashMod
 {
     public class Core : MelonMod
@@ -276,6 +278,7 @@ namespace BlackFlashMod
             hs.chargeAmount = 0f;
             hs.flameSpawnTimer = 0f;
             hs.emberSpawnTimer = 0f;
+            CreateAuraLight(hs);
             LoggerInstance.Msg("Charge started");
         }
 
@@ -322,7 +325,7 @@ namespace BlackFlashMod
         private List<GameObject> FindBodyParts(Vector3 center, float radius)
         {
             var result = new List<GameObject>();
-            var seen = new HashSet<string>();
+            var seen = new HashSet<GameObject>();
             var colliders = Physics.OverlapSphere(center, radius);
             if (colliders == null) return result;
             for (int i = 0; i < colliders.Length; i++)
@@ -333,9 +336,9 @@ namespace BlackFlashMod
                 var grab = c.GetComponentInParent<HVRGrabbable>();
                 if (grab == null) continue;
                 if (!IsBodyPart(grab.gameObject.name)) continue;
-                // Duplicates are removed by part name, not by object, so when two bodies are in
-                // range only the first collider found for "Head" is kept.
-                string key = grab.gameObject.name;
+                // Duplicates are removed by part object, not by name, so when two bodies are in
+                // range the first collider found for each one's "Head" is kept.
+                GameObject key = grab.gameObject;
                 if (seen.Add(key))
                     result.Add(c.gameObject);
             }

@@ -16,7 +16,7 @@ namespace MelonLoader
         public string Name { get; }
         public string Version { get; }
 
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;

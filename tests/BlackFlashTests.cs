@@ -77,6 +77,7 @@ public class BlackFlashTests
         float[] intensities = Numbers(log, @"light BfAuraLight intensity=([\d.]+)");
         Assert.Equal(3, ranges.Length);
         Assert.True(ranges[0] > 1f && ranges[1] > ranges[0], "the light widens with the charge");
+        // The intensity is the one for the light's charge plus up to 0.8 of flicker.
         Assert.InRange(intensities[1] - (1f + 2.5f * (ranges[1] - 1f) / 1.5f), -0.01f, 0.81f);
         Assert.Contains("ARMED charge=1.00", log);
     }

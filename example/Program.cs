@@ -64,8 +64,8 @@ public class ScriptHost
             case "scene" when w.Length is 2 or 3: LoadScene(w[1], w.Length == 3 ? w[2] : "Hexa4Rig26.10.23"); break;
             case "enemy" when w.Length == 4: PlaceEnemy(Vector(w, 1)); break;
             case "hand" when w.Length == 5: Hand(w[1]).position = Vector(w, 2); break;
-            case "press" when w.Length >= 2: Press(w[1], w.Skip(2).ToArray()); break;
-            case "release" when w.Length == 2: Press(w[1], null); break;
+            case "press" when w.Length >= 2: Hold(w[1], w.Length == 2 ? Buttons : w.Skip(2).ToArray()); break;
+            case "release" when w.Length == 2: Hold(w[1], Array.Empty<string>()); break;
             case "wait" when w.Length == 2: Wait(Number(w[1])); break;
             case "show" when w.Length == 1: Show(); break;
             default: throw new FormatException("not a script line: " + line);
@@ -115,23 +115,23 @@ public class ScriptHost
     private Transform Hand(string side) =>
         hands.TryGetValue(side, out var hand) ? hand : throw new FormatException("no hand " + side + " (L or R, after a scene)");
 
-    // Holds the named buttons (all three when none is named); null lets go of all.
-    private void Press(string side, string[] buttons)
+    private static readonly string[] Buttons = { "trigger", "grip", "secondary" };
+
+    // Holds the named buttons of that hand's controller and lets go of the others.
+    private void Hold(string side, string[] buttons)
     {
-        Hand(side);
-        HVRController c = side == "L" ? inputs.LeftController : inputs.RightController;
-        bool all = buttons != null && buttons.Length == 0;
-        foreach (string b in buttons ?? Array.Empty<string>())
-            if (b != "trigger" && b != "grip" && b != "secondary") throw new FormatException("not a button: " + b);
-        c.TriggerButtonState.Active = all || buttons?.Contains("trigger") == true;
-        c.GripButtonState.Active = all || buttons?.Contains("grip") == true;
-        c.SecondaryButtonState.Active = all || buttons?.Contains("secondary") == true;
+        HVRController c = Hand(side) == hands["L"] ? inputs.LeftController : inputs.RightController;
+        foreach (string b in buttons.Except(Buttons)) throw new FormatException("not a button: " + b);
+        c.TriggerButtonState.Active = buttons.Contains("trigger");
+        c.GripButtonState.Active = buttons.Contains("grip");
+        c.SecondaryButtonState.Active = buttons.Contains("secondary");
     }
 
     // The game's frames: time moves on, then the mod's OnUpdate, then the coroutines.
     public void Wait(float seconds)
     {
-        for (int frame = 0; frame < (int)Math.Round(seconds / FrameTime); frame++)
+        int frames = (int)Math.Round(seconds / FrameTime);
+        for (int frame = 0; frame < frames; frame++)
         {
             Time.deltaTime = FrameTime;
             Mod.OnUpdate();

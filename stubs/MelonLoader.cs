@@ -14,13 +14,11 @@ namespace MelonLoader
     {
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
-            Version = version;
         }
     }
 

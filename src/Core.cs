@@ -498,6 +498,7 @@ namespace BlackFlashMod
                 catch { break; }
                 yield return null;
             }
+            if (r != null) UnityEngine.Object.Destroy(r.material);
             if (particle != null) UnityEngine.Object.Destroy(particle);
             if (_activeParticles > 0) _activeParticles--;
         }
@@ -557,6 +558,7 @@ namespace BlackFlashMod
                 }
                 yield return null;
             }
+            if (r != null) UnityEngine.Object.Destroy(r.material);
             if (go != null) UnityEngine.Object.Destroy(go);
             if (_activeParticles > 0) _activeParticles--;
         }
@@ -776,6 +778,7 @@ namespace BlackFlashMod
                 }
                 yield return null;
             }
+            if (r != null) UnityEngine.Object.Destroy(r.material);
             if (go != null) UnityEngine.Object.Destroy(go);
             if (_activeParticles > 0) _activeParticles--;
         }

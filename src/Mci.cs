@@ -30,12 +30,13 @@ public static class Mci
         // Clears any device left under this alias so the open below cannot fail because the alias
         // is already in use.
         Send("close " + Alias);
-        int err = Send("open \"" + path + "\" type waveaudio alias " + Alias);
+        int err = Send("open \"" + path + "\" type mpegvideo alias " + Alias);
         // Commands after a failed open would target a nonexistent alias, so setup stops and Play
         // stays a no-op.
         if (err != 0) { Opened = false; return; }
         Send("set " + Alias + " time format milliseconds");
-        Send("setaudio " + Alias + " volume to " + volumePercent);
+        // The mpegvideo device, unlike waveaudio, takes setaudio, with a volume from 0 to 1000.
+        Send("setaudio " + Alias + " volume to " + volumePercent * 10);
         Send("set " + Alias + " repeat off");
         Send("seek " + Alias + " to start");
         Opened = true;

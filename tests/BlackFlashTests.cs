@@ -130,6 +130,18 @@ public class BlackFlashTests
     }
 
     [Fact]
+    public void Flames_embers_and_flash_shards_destroy_their_materials_when_they_end()
+    {
+        var (host, _) = Play(Scene + "enemy 0 0 1.5\npress R\nwait 0.3\nhand R 0 1.6 1.45\nwait 0.1");
+        var renderers = UnityEngine.Object.FindObjectsOfType<UnityEngine.Renderer>();
+        Assert.Equal(new[] { "BfBlack", "BfEmber", "BfFlame", "BfRed", "BfSphere", "BfSphereGlow" },
+            renderers.Select(r => r.gameObject.name).Distinct().OrderBy(n => n));
+        var materials = renderers.Select(r => r.material).ToArray();
+        host.Run("wait 1");
+        Assert.All(materials, m => Assert.True(m == null));
+    }
+
+    [Fact]
     public void A_flash_hurts_every_enemy_in_range_once_with_falloff_by_distance()
     {
         var (host, log) = Play(Scene + "enemy 0 0 1.5\nenemy 0 0 2.5\nhand R 0 1.6 1.45\npress R\nwait 0.1");
@@ -151,7 +163,7 @@ public class BlackFlashTests
     }
 
     [Fact]
-    public void The_sound_opens_a_wave_file_and_refuses_any_other()
+    public void The_sound_opens_a_wave_file_with_its_volume_and_refuses_any_other()
     {
         string notWave = Path.GetTempFileName();
         File.WriteAllText(notWave, "not a wave");
@@ -161,6 +173,8 @@ public class BlackFlashTests
         Assert.EndsWith("alias blackflash_snd -> 275", Mci.LastError);
         Mci.Open(Path.Combine(AppContext.BaseDirectory, "BlackFlashSounds", "Blach_Flash.wav"), 100);
         Assert.True(Mci.Opened);
+        // Only the close of an alias not yet open fails; the device takes the volume.
+        Assert.Equal("close blackflash_snd -> 263", Mci.LastError);
         Mci.Close();
         Assert.False(Mci.Opened);
         File.Delete(notWave);

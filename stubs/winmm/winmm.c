@@ -1,6 +1,6 @@
 /* Stand-in for the Windows sound device behind winmm.dll, which doesn't exist here. It is not WinMM:
  * it takes the MCI command strings that the mod sends through mciSendStringA, checks that an opened
- * file is a RIFF WAVE file, and prints one line for each play instead of sounding it. */
+ * file is a RIFF WAVE file, and prints one line for each play, with the volume, instead of sounding it. */
 #include <stdio.h>
 #include <string.h>
 
@@ -9,7 +9,7 @@
 #define MCIERR_FILE_NOT_FOUND 275
 #define DEVICES 8
 
-static struct { char alias[128]; char path[1024]; } devices[DEVICES];
+static struct { char alias[128]; char path[1024]; char type[32]; int volume; } devices[DEVICES];
 
 static int find_device(const char *alias)
 {
@@ -28,11 +28,12 @@ static int is_wave(const char *path)
     return n == sizeof header && memcmp(header, "RIFF", 4) == 0 && memcmp(header + 8, "WAVE", 4) == 0;
 }
 
-/* open "PATH" type waveaudio alias ALIAS */
+/* open "PATH" type waveaudio|mpegvideo alias ALIAS */
 static int open_device(const char *args)
 {
-    char path[1024], alias[128];
-    if (sscanf(args, " \"%1023[^\"]\" type waveaudio alias %127s", path, alias) != 2)
+    char path[1024], type[32], alias[128];
+    if (sscanf(args, " \"%1023[^\"]\" type %31s alias %127s", path, type, alias) != 3
+        || (strcmp(type, "waveaudio") != 0 && strcmp(type, "mpegvideo") != 0))
         return MCIERR_UNRECOGNIZED_COMMAND;
     if (!is_wave(path)) return MCIERR_FILE_NOT_FOUND;
     int slot = find_device(alias);
@@ -41,6 +42,8 @@ static int open_device(const char *args)
     if (slot < 0) return MCIERR_INVALID_DEVICE_NAME;
     strcpy(devices[slot].alias, alias);
     strcpy(devices[slot].path, path);
+    strcpy(devices[slot].type, type);
+    devices[slot].volume = 1000;
     return 0;
 }
 
@@ -59,10 +62,17 @@ unsigned int mciSendStringA(const char *command, char *returnString, unsigned in
         devices[slot].alias[0] = '\0';
     else if (strcmp(verb, "play") == 0)
     {
-        printf("[winmm] play %s\n", devices[slot].path);
+        printf("[winmm] play %s at volume %d\n", devices[slot].path, devices[slot].volume);
         fflush(stdout);
     }
-    else if (strcmp(verb, "set") != 0 && strcmp(verb, "setaudio") != 0 && strcmp(verb, "seek") != 0)
+    /* setaudio ALIAS volume to N: only the mpegvideo device has it, and its volume runs from 0 to 1000 */
+    else if (strcmp(verb, "setaudio") == 0)
+    {
+        if (strcmp(devices[slot].type, "mpegvideo") != 0
+            || sscanf(args, " %*s volume to %d", &devices[slot].volume) != 1)
+            return MCIERR_UNRECOGNIZED_COMMAND;
+    }
+    else if (strcmp(verb, "set") != 0 && strcmp(verb, "seek") != 0)
         return MCIERR_UNRECOGNIZED_COMMAND;
     return 0;
 }

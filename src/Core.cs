@@ -388,7 +388,7 @@ namespace BlackFlashMod
             float noise = (Mathf.Sin(hs.flickerTime * 25f) * 0.5f + Mathf.Sin(hs.flickerTime * 41f + 1.7f) * 0.5f) * 0.5f + 0.5f;
             // The base intensity goes from 1 to 3.5 with charge, plus up to 0.8 of flicker; at
             // charge 0.5 that is 2.25 to 3.05.
-            hs.auraLight.intensity = Mathf.Lerp(LIGHT_INTENSITY_MIN, LIGHT_INTENSITY_MAX, hs.chargeAmount) + noise * CHARGE_SPEED;
+            hs.auraLight.intensity = Mathf.Lerp(LIGHT_INTENSITY_MIN, LIGHT_INTENSITY_MAX, hs.chargeAmount) + noise * 0.8f;
             hs.auraLight.range = Mathf.Lerp(LIGHT_RANGE_MIN, LIGHT_RANGE_MAX, hs.chargeAmount);
         }
 
@@ -435,7 +435,7 @@ namespace BlackFlashMod
 
             // Base size 0.02 to 0.05 scaled by (0.7 + charge*0.8)/1.2; at full charge that is
             // 0.025 to 0.0625, at zero 0.0117 to 0.029.
-            float s = UnityEngine.Random.Range(0.02f, 0.05f) * (FLAME_LIFETIME_MAX + hs.chargeAmount * CHARGE_SPEED) / FLAME_SIZE_SCALE;
+            float s = UnityEngine.Random.Range(0.02f, 0.05f) * (0.7f + hs.chargeAmount * 0.8f) / FLAME_SIZE_SCALE;
             go.transform.localScale = new Vector3(s, s * FLAME_STRETCH, s);
 
             var r = go.GetComponent<Renderer>();
@@ -450,7 +450,7 @@ namespace BlackFlashMod
                 r.sortingOrder = 150;
             }
 
-            Vector3 vel = Vector3.up * UnityEngine.Random.Range(FLAME_LIFETIME_MIN, CHARGE_SPEED)
+            Vector3 vel = Vector3.up * UnityEngine.Random.Range(0.35f, 0.8f)
                         + UnityEngine.Random.insideUnitSphere * 0.15f
                         + h.forward * 0.1f;
             float life = UnityEngine.Random.Range(FLAME_LIFETIME_MIN, FLAME_LIFETIME_MAX);
@@ -521,7 +521,7 @@ namespace BlackFlashMod
             if (r != null)
             {
                 var mat = new Material(GetAdditiveMaterial());
-                mat.color = new Color(0.25f, 0.55f, 1f, FLAME_LIFETIME_MIN);
+                mat.color = new Color(0.25f, 0.55f, 1f, 0.35f);
                 r.material = mat;
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 r.receiveShadows = false;
@@ -529,7 +529,7 @@ namespace BlackFlashMod
             }
 
             // Embers start rising at 0.8 to 1.8 units per second and always live 0.5 s.
-            Vector3 vel = Vector3.up * UnityEngine.Random.Range(CHARGE_SPEED, FLAME_STRETCH);
+            Vector3 vel = Vector3.up * UnityEngine.Random.Range(0.8f, 1.8f);
             MelonCoroutines.Start(EmberRoutine(go, vel, 0.5f, s));
         }
 
@@ -547,7 +547,7 @@ namespace BlackFlashMod
                 float t = elapsed / life;
                 // The size shrinks only to 30% of its starting value by the end of the life (1 -
                 // 0.7), so embers disappear by alpha fade rather than by size.
-                float s = size * (1f - t * FLAME_LIFETIME_MAX);
+                float s = size * (1f - t * 0.7f);
                 if (s <= 0.001f) { break; }
                 go.transform.localScale = new Vector3(s, s, s);
                 if (r != null && r.material != null)
@@ -697,7 +697,7 @@ namespace BlackFlashMod
                 float y = UnityEngine.Random.value;
                 float xxy = UnityEngine.Random.Range(-0.6f, 0.6f);
                 Vector3 dir = new Vector3(Mathf.Cos(ang) * y, xxy, Mathf.Sin(ang) * y).normalized;
-                MakeShard(pos + dir * 0.06f, dir * UnityEngine.Random.Range(1.5f, 4f), UnityEngine.Random.Range(FIST_CHECK_RADIUS, 0.38f), UnityEngine.Random.Range(FLAME_LIFETIME_MIN, 0.6f), new Color(FLAME_SPAWN_INTERVAL, FLAME_SPAWN_INTERVAL, 0.04f, 0.95f), "BfBlack", false, false);
+                MakeShard(pos + dir * 0.06f, dir * UnityEngine.Random.Range(1.5f, 4f), UnityEngine.Random.Range(0.18f, 0.38f), UnityEngine.Random.Range(0.35f, 0.6f), new Color(0.03f, 0.03f, 0.04f, 0.95f), "BfBlack", false, false);
             }
             for (int i = 0; i < 28; i++)
             {
@@ -705,13 +705,13 @@ namespace BlackFlashMod
                 float y = UnityEngine.Random.value;
                 float xxy = UnityEngine.Random.Range(-0.5f, 0.9f);
                 Vector3 dir = new Vector3(Mathf.Cos(ang) * y, xxy, Mathf.Sin(ang) * y).normalized;
-                MakeShard(pos, dir * UnityEngine.Random.Range(3f, 9f), UnityEngine.Random.Range(EMBER_SPAWN_INTERVAL_MIN, 0.22f), UnityEngine.Random.Range(0.3f, 0.55f), new Color(0.85f, 0.04f, 0.05f, 0.95f), "BfRed", true, false);
+                MakeShard(pos, dir * UnityEngine.Random.Range(3f, 9f), UnityEngine.Random.Range(0.08f, 0.22f), UnityEngine.Random.Range(0.3f, 0.55f), new Color(0.85f, 0.04f, 0.05f, 0.95f), "BfRed", true, false);
             }
 
             // The two spheres have zero velocity; they stay at the impact point and only shrink
             // and fade.
-            MakeShard(pos, Vector3.zero, FLAME_LIFETIME_MIN, 0.55f, new Color(0.01f, 0.01f, 0.02f, CHARGE_SPEED), "BfSphere", false, false);
-            MakeShard(pos, Vector3.zero, 0.5f, FLAME_LIFETIME_MIN, new Color(0.3f, 0.01f, 0.02f, FLAME_LIFETIME_MIN), "BfSphereGlow", true, true);
+            MakeShard(pos, Vector3.zero, 0.35f, 0.55f, new Color(0.01f, 0.01f, 0.02f, 0.8f), "BfSphere", false, false);
+            MakeShard(pos, Vector3.zero, 0.5f, 0.35f, new Color(0.3f, 0.01f, 0.02f, 0.35f), "BfSphereGlow", true, true);
 
             _flashFx.Add(core);
             _flashFx.Add(edge);
@@ -726,7 +726,7 @@ namespace BlackFlashMod
             go.name = name;
             go.transform.position = pos;
             go.transform.localScale = stretch
-                ? new Vector3(size * FLAME_LIFETIME_MIN, size * 2.2f, size)
+                ? new Vector3(size * 0.35f, size * 2.2f, size)
                 : new Vector3(size, size, size);
             // LookRotation with a zero vector gives the identity rotation, so the static spheres
             // keep the default orientation.
@@ -763,10 +763,10 @@ namespace BlackFlashMod
                 vel *= 0.95f;
                 elapsed += dt;
                 float t = elapsed / life;
-                float s = size * (1f - t * FLAME_LIFETIME_MAX);
+                float s = size * (1f - t * 0.7f);
                 if (s <= 0.001f) { break; }
                 go.transform.localScale = stretch
-                    ? new Vector3(s * FLAME_LIFETIME_MIN, s * 2.2f, s)
+                    ? new Vector3(s * 0.35f, s * 2.2f, s)
                     : new Vector3(s, s, s);
                 if (r != null && r.material != null)
                 {
@@ -809,7 +809,7 @@ namespace BlackFlashMod
         {
             int hits = 0;
             var seen = new HashSet<Component>();
-            float mult = FLAME_LIFETIME_MIN + charge * 0.65f;
+            float mult = 0.35f + charge * 0.65f;
 
             // Directly touched parts are processed first at full strength, and the shared seen set
             // then keeps the radius pass from hitting the same enemy again at a reduced value.

@@ -671,40 +671,40 @@ namespace BlackFlashMod
         {
             var core = new GameObject("BfFlashCore");
             core.transform.position = pos;
-            var lightDark = core.AddComponent<Light>();
-            lightDark.type = LightType.Point;
-            lightDark.color = new Color(0.05f, 0.02f, 0.05f, 1f);
+            var coreLight = core.AddComponent<Light>();
+            coreLight.type = LightType.Point;
+            coreLight.color = new Color(0.05f, 0.02f, 0.05f, 1f);
             // Both lights start at zero and are driven entirely by FlashRoutine.
-            lightDark.intensity = 0f;
-            lightDark.range = 1.5f;
-            lightDark.shadows = LightShadows.None;
+            coreLight.intensity = 0f;
+            coreLight.range = 1.5f;
+            coreLight.shadows = LightShadows.None;
 
             var edge = new GameObject("BfFlashEdge");
             edge.transform.position = pos;
-            var edgeR = edge.AddComponent<Light>();
-            edgeR.type = LightType.Point;
-            edgeR.color = new Color(1f, 0.05f, 0.06f, 1f);
-            edgeR.intensity = 0f;
-            edgeR.range = 2.2f;
-            edgeR.shadows = LightShadows.None;
+            var edgeLight = edge.AddComponent<Light>();
+            edgeLight.type = LightType.Point;
+            edgeLight.color = new Color(1f, 0.05f, 0.06f, 1f);
+            edgeLight.intensity = 0f;
+            edgeLight.range = 2.2f;
+            edgeLight.shadows = LightShadows.None;
 
-            // Random directions: the angle spans 0 to 2π, y scales the horizontal spread, and xxy
+            // Random directions: the angle spans 0 to 2π, spread scales the horizontal part, and rise
             // sets the vertical component before normalizing, so directions lean upward for red
             // shards (range -0.5 to 0.9).
             for (int i = 0; i < 18; i++)
             {
                 float ang = UnityEngine.Random.value * 6.2832f;
-                float y = UnityEngine.Random.value;
-                float xxy = UnityEngine.Random.Range(-0.6f, 0.6f);
-                Vector3 dir = new Vector3(Mathf.Cos(ang) * y, xxy, Mathf.Sin(ang) * y).normalized;
+                float spread = UnityEngine.Random.value;
+                float rise = UnityEngine.Random.Range(-0.6f, 0.6f);
+                Vector3 dir = new Vector3(Mathf.Cos(ang) * spread, rise, Mathf.Sin(ang) * spread).normalized;
                 MakeShard(pos + dir * 0.06f, dir * UnityEngine.Random.Range(1.5f, 4f), UnityEngine.Random.Range(0.18f, 0.38f), UnityEngine.Random.Range(0.35f, 0.6f), new Color(0.03f, 0.03f, 0.04f, 0.95f), "BfBlack", false, false);
             }
             for (int i = 0; i < 28; i++)
             {
                 float ang = UnityEngine.Random.value * 6.2832f;
-                float y = UnityEngine.Random.value;
-                float xxy = UnityEngine.Random.Range(-0.5f, 0.9f);
-                Vector3 dir = new Vector3(Mathf.Cos(ang) * y, xxy, Mathf.Sin(ang) * y).normalized;
+                float spread = UnityEngine.Random.value;
+                float rise = UnityEngine.Random.Range(-0.5f, 0.9f);
+                Vector3 dir = new Vector3(Mathf.Cos(ang) * spread, rise, Mathf.Sin(ang) * spread).normalized;
                 MakeShard(pos, dir * UnityEngine.Random.Range(3f, 9f), UnityEngine.Random.Range(0.08f, 0.22f), UnityEngine.Random.Range(0.3f, 0.55f), new Color(0.85f, 0.04f, 0.05f, 0.95f), "BfRed", true, false);
             }
 
@@ -715,7 +715,7 @@ namespace BlackFlashMod
 
             _flashFx.Add(core);
             _flashFx.Add(edge);
-            MelonCoroutines.Start(FlashRoutine(core, edge, lightDark, edgeR));
+            MelonCoroutines.Start(FlashRoutine(core, edge, coreLight, edgeLight));
         }
 
         private void MakeShard(Vector3 pos, Vector3 vel, float size, float life, Color col, string name, bool stretch, bool additive)
@@ -783,7 +783,7 @@ namespace BlackFlashMod
             if (_activeParticles > 0) _activeParticles--;
         }
 
-        private IEnumerator FlashRoutine(GameObject core, GameObject edge, Light coreR, Light edgeR)
+        private IEnumerator FlashRoutine(GameObject core, GameObject edge, Light coreLight, Light edgeLight)
         {
             // Both lights fade linearly to zero over 0.6 s from peaks of 3.5 and 5, then their
             // objects are destroyed.
@@ -793,8 +793,8 @@ namespace BlackFlashMod
             {
                 t += Time.deltaTime;
                 float k = t / dur;
-                if (coreR != null) coreR.intensity = 3.5f * (1f - k);
-                if (edgeR != null) edgeR.intensity = 5f * (1f - k);
+                if (coreLight != null) coreLight.intensity = 3.5f * (1f - k);
+                if (edgeLight != null) edgeLight.intensity = 5f * (1f - k);
                 yield return null;
             }
             if (core != null) UnityEngine.Object.Destroy(core);
@@ -886,8 +886,8 @@ namespace BlackFlashMod
                 catch { }
             }
 
-            MethodInfo rgd = ht.GetMethod("ReceivedGeneralDamage");
-            if (rgd != null)
+            MethodInfo receivedGeneralDamage = ht.GetMethod("ReceivedGeneralDamage");
+            if (receivedGeneralDamage != null)
             {
                 try
                 {
@@ -898,7 +898,7 @@ namespace BlackFlashMod
                         try { evVal = Enum.Parse(enumT, "Explosion"); }
                         catch { evVal = Convert.ChangeType(1, enumT); }
                     }
-                    rgd.Invoke(health, new object[] { dmg * 0.5f, evVal, "torso", null });
+                    receivedGeneralDamage.Invoke(health, new object[] { dmg * 0.5f, evVal, "torso", null });
                 }
                 catch { }
             }

@@ -57,11 +57,11 @@ namespace BlackFlashMod
         };
 
         public static Il2Cpp.HVRHexaBodyInputs playerInputs;
-        public static Il2CppHurricaneVR.Framework.Core.Grabbers.HVRHandGrabber rightHand;
+        public static HVRHandGrabber rightHand;
 
         private class HandState
         {
-            public Il2CppHurricaneVR.Framework.Core.Grabbers.HVRHandGrabber hand;
+            public HVRHandGrabber hand;
             public float chargeAmount;
             public bool wasComboActive;
             public float armedTimer;
@@ -943,7 +943,7 @@ namespace BlackFlashMod
         {
             for (int i = _flashFx.Count - 1; i >= 0; i--)
             {
-                if (_flashFx[i] == null) { _flashFx.RemoveAt(i); continue; }
+                if (_flashFx[i] == null) _flashFx.RemoveAt(i);
             }
         }
     }
